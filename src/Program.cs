@@ -68,7 +68,7 @@ internal static class Program
         Console.WriteLine("  --set <cible>              écrit backend.txt");
         Console.WriteLine();
         Console.WriteLine("Cibles : " + string.Join(", ", Presets.Select(p => p.key)) + ", ou une URL https://…");
-        Console.WriteLine("Ex : ProspectServerSwitcher --folder \"…/Prospect/Binaries/Win64\" --set preprod-lan");
+        Console.WriteLine("Ex : ProspectServerSwitcher --folder \"…/Prospect/Binaries/Win64\" --set preprod");
     }
 
     private static string? ResolveTarget(string t)
