@@ -154,12 +154,13 @@ internal static class Program
         catch { return "(illisible)"; }
     }
 
-    /// <summary>Récupère le certificat TLS de l'hôte du backend courant ; sinon fichier local.</summary>
+    /// <summary>Récupère le certificat TLS de l'hôte du backend courant (empreinte à confirmer) ; sinon fichier local.</summary>
     private static void ImportCert()
     {
         X509Certificate2? cert = null;
+        bool fetched = false;
         var bUrl = ReadBackendUrl();
-        if (bUrl != null && TryFetchServerCert(bUrl, out cert)) { Console.WriteLine("Certificat récupéré depuis " + bUrl); }
+        if (bUrl != null && (fetched = TryFetchServerCert(bUrl, out cert))) { Console.WriteLine("Certificat récupéré depuis " + bUrl); }
         else
         {
             Console.Write("Chemin d'un certificat (.crt) : ");
@@ -170,6 +171,11 @@ internal static class Program
         }
         if (cert == null) { Console.WriteLine("⚠ Aucun certificat."); return; }
         Console.WriteLine("  empreinte : " + cert.Thumbprint);
+        if (fetched)
+        {
+            Console.Write("Vérifie cette empreinte auprès de l'admin du serveur. L'importer comme autorité racine ? (o/N) : ");
+            if (!string.Equals(Console.ReadLine()?.Trim(), "o", StringComparison.OrdinalIgnoreCase)) { Console.WriteLine("⚠ Annulé."); return; }
+        }
 
         if (OperatingSystem.IsWindows()) { ImportCertWindows(cert); return; }
         ImportCertProton(cert);

@@ -34,12 +34,17 @@ public class CertImportTests
         listener.Start();
         _ = Task.Run(async () =>
         {
-            using var client = await listener.AcceptTcpClientAsync();
-            using var ssl = new SslStream(client.GetStream());
-            await ssl.AuthenticateAsServerAsync(cert);
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                using var ssl = new SslStream(client.GetStream());
+                await ssl.AuthenticateAsServerAsync(cert);
+            }
         });
         u.Run("", "--folder", u.Game, "--set", $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
-        var output = u.Run("5\n\n\n0\n").Output;
+        Assert.Contains("⚠ Annulé.", u.Run("5\n\n\n\n0\n").Output);
+        Assert.DoesNotContain(cert.Thumbprint, File.ReadAllText(systemReg));
+        var output = u.Run("5\no\n\n\n0\n").Output;
         listener.Stop();
         Assert.Contains("✔ Certificat importé", output);
         Assert.Contains(cert.Thumbprint, File.ReadAllText(systemReg));
